@@ -89,9 +89,9 @@ public static class GameHost
         }
     }
 
-    public static PlayerAvatar Avatar(int actor) => SemiFunc.PlayerGetAll().FirstOrDefault(avatar => avatar.photonView.OwnerActorNr == actor);
+    private static PlayerAvatar Avatar(int actor) => SemiFunc.PlayerGetAll().FirstOrDefault(avatar => avatar.photonView.OwnerActorNr == actor);
 
-    public static IEnumerable<string> Status()
+    private static IEnumerable<string> Status()
     {
         AfterLifeManager manager = AfterLifeManager.Instance;
         yield return string.Create(CultureInfo.InvariantCulture, $"time {PhotonNetwork.Time:F1} s, master: player {PhotonNetwork.MasterClient?.ActorNumber}");

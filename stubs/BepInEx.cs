@@ -62,8 +62,8 @@ namespace BepInEx.Configuration
             {
                 if (line.StartsWith('['))
                     section = line.Trim('[', ']');
-                else if (!line.StartsWith('#') && line.Contains('='))
-                    stored[section + "." + line.Split('=')[0].Trim()] = line.Split('=', 2)[1].Trim();
+                else if (!line.StartsWith('#') && line.Split('=', 2) is [string key, string value])
+                    stored[section + "." + key.Trim()] = value.Trim();
             }
         }
 
