@@ -388,7 +388,7 @@ internal sealed class AfterLifeManager : MonoBehaviour
         if (restoreDeadPlayer)
             RestoreDeathHead(actor, deathPosition);
         else
-            RestoreDeathHead(actor, deathPosition, false, true);
+            RestoreDeathHead(actor, deathPosition, false, false);
         ClearActiveState();
     }
 

@@ -143,6 +143,19 @@ public class AfterLifeTests
     }
 
     [Fact]
+    public void EndForAPlayerWhoLeft_NeitherShowsNorMovesTheHead()
+    {
+        Start(2);
+        Run("level", "die 1", "wait 1.5");
+
+        NetworkedEvent.Deliver("MivaDor.State", new object[] { (byte)2, 1, false, 0f, 0f, 9f }, 1);
+
+        Assert.False(Manager.HasActivePossession);
+        Assert.False(HeadShown(1));
+        Assert.Equal(0f, Head(1).transform.position.z, 0.01f);
+    }
+
+    [Fact]
     public void SceneLoad_ResetsThePossession_AndTheNextLevelCanStartAnother()
     {
         Start(2);
