@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using BepInEx.Logging;
 using ExitGames.Client.Photon;
 using HarmonyLib;
 using Photon.Pun;
