@@ -770,7 +770,7 @@ internal sealed class AfterLifeManager : MonoBehaviour
         // Starts at float.MinValue so the first sampled point always replaces the fallback. If no
         // point lands on the NavMesh, the dead avatar's position is returned.
         float bestScore = float.MinValue;
-        bool fullyHidden = false;
+        bool bestAcceptable = false;
 
         foreach (LevelPoint point in points)
         {
@@ -789,9 +789,9 @@ internal sealed class AfterLifeManager : MonoBehaviour
             // can replace it. Until then, the highest score wins. With a 10 m minimum, a visible
             // point at 12 m scores 12 and a hidden point at 8 m scores 1008, so the hidden one is
             // kept. A hidden point at 15 m then replaces it outright.
-            if ((acceptable && !fullyHidden) || (acceptable == fullyHidden && score > bestScore))
+            if ((acceptable && !bestAcceptable) || (acceptable == bestAcceptable && score > bestScore))
             {
-                fullyHidden = acceptable;
+                bestAcceptable = acceptable;
                 bestScore = score;
                 best = candidate;
             }
